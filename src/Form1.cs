@@ -34,6 +34,11 @@ namespace EasyI2C
 		protected SaveFileDialog saveFileDialog1;
 		private Container components;
 
+		public Form1()
+		{
+			InitializeComponent();
+		}
+
 		/// <summary>
 		/// Stops the reader before disposing controls, since it may still touch the form.
 		/// </summary>
@@ -287,6 +292,15 @@ namespace EasyI2C
 		#endregion
 
 		/// <summary>
+		/// The main entry point for the application.
+		/// </summary>
+		[STAThread]
+		static void Main()
+		{
+			Application.Run(new Form1());
+		}
+
+		/// <summary>
 		/// Closes the module handle at most once and zeroes it, so a second call skips FT_Close.
 		/// </summary>
 		unsafe void ClosePort()
@@ -357,6 +371,152 @@ namespace EasyI2C
 			labelValue.Enabled=false;
 			tbMaxCount.Enabled=false;
 			tbValue.Enabled=false;
+		}
+
+		private void Form1_Load(object sender,System.EventArgs e)
+		{
+			lbMode.Items.Add("Standard Mode (100 kHz)");
+			lbMode.Items.Add("Fast Mode (400 kHz)");
+			FillDeviceList();
+		}
+
+		/// <summary>
+		/// Lists the description of each module the driver sees; START opens the chosen one by it.
+		/// </summary>
+		unsafe void FillDeviceList()
+		{
+			uint numDevs=0;
+			sbyte* sDevName=stackalloc sbyte[64];
+			lbDevices.Items.Clear();
+			Module1.FT_ListDevices(&numDevs,null,Module1.FT_LIST_NUMBER_ONLY);
+			for(uint i=0;i<numDevs;i++)
+			{
+				if(Module1.FT_ListDevices((void*)i,sDevName,Module1.FT_LIST_BY_INDEX|Module1.FT_OPEN_BY_DESCRIPTION)==Module1.FT_OK)
+				{
+					lbDevices.Items.Add(new string(sDevName));
+				}
+			}
+			dwOpenFlags=Module1.FT_OPEN_BY_DESCRIPTION;
+		}
+
+		private void lbDevices_SelectedIndexChanged(object sender,System.EventArgs e)
+		{
+			label3.Visible=true;
+			lbMode.Visible=true;
+		}
+
+		/// <summary>
+		/// START opens the selected module, sends it the operating mode and starts the reader;
+		/// STOP ends the reader and closes the module.
+		/// </summary>
+		private unsafe void bStartStop_Click(object sender,System.EventArgs e)
+		{
+			if(btnStartStop.Text=="START")
+			{
+				if((lbDevices.SelectedIndex<0)||(lbMode.SelectedIndex<0))
+				{
+					AddResult("Select a module and an operating mode first.");
+					return;
+				}
+				uint ftStatus=Module1.FT_OpenEx(lbDevices.SelectedItem.ToString(),dwOpenFlags,ref Module1.myFtHandle);
+				if(ftStatus!=Module1.FT_OK)
+				{
+					AddResult("Module could not be opened (status "+ftStatus+").");
+					return;
+				}
+				byte mode=(byte)lbMode.SelectedIndex;
+				uint dwWritten=0;
+				Module1.FT_Write(Module1.myFtHandle,&mode,1,ref dwWritten);
+				StartThread();
+				btnStartStop.Text="STOP";
+			}
+			else
+			{
+				StopThread();
+				ClosePort();
+				btnStartStop.Text="START";
+			}
+		}
+
+		/// <summary>
+		/// Reads the module's bus activity until bContinue clears; each text line it sends, ended by
+		/// CR, LF or CR LF, goes to the Results list on the form's thread.
+		/// </summary>
+		unsafe void ReadingProc()
+		{
+			uint dwRxBytes=0;
+			bool bCR=false;
+			System.Text.StringBuilder sLine=new System.Text.StringBuilder();
+			// A stop leaves ev signalled; clearing it lets this reader wait again.
+			Module1.ev.Reset();
+			while(bContinue)
+			{
+				Module1.ev.WaitOne(50);
+				if((Module1.FT_GetQueueStatus(Module1.myFtHandle,ref dwRxBytes)!=Module1.FT_OK)||(dwRxBytes==0))
+				{
+					continue;
+				}
+				uint dwRead=0;
+				byte[] buf=new byte[dwRxBytes];
+				fixed(byte* p=buf)
+				{
+					Module1.FT_Read(Module1.myFtHandle,p,dwRxBytes,ref dwRead);
+				}
+				for(int i=0;i<dwRead;i++)
+				{
+					char ch=(char)buf[i];
+					if((ch=='\n')&&bCR)
+					{
+						bCR=false;
+					}
+					else if((ch=='\r')||(ch=='\n'))
+					{
+						this.BeginInvoke(new Action<string>(AddResult),sLine.ToString());
+						sLine.Length=0;
+						bCR=(ch=='\r');
+					}
+					else
+					{
+						sLine.Append(ch);
+						bCR=false;
+					}
+				}
+			}
+		}
+
+		void AddResult(string sLine)
+		{
+			listBox1.Items.Add(sLine);
+			if(cbAutoScroll.Checked)
+			{
+				listBox1.TopIndex=listBox1.Items.Count-1;
+			}
+		}
+
+		private void Form_KeyDown(object sender,System.Windows.Forms.KeyEventArgs e)
+		{
+			if(e.KeyCode==Keys.C)
+			{
+				listBox1.Items.Clear();
+			}
+			else if(e.KeyCode==Keys.S)
+			{
+				bStartStop_Click(sender,e);
+			}
+		}
+
+		private void bSave_Click(object sender,System.EventArgs e)
+		{
+			if(saveFileDialog1.ShowDialog()==DialogResult.OK)
+			{
+				using(System.IO.StreamWriter sw=new System.IO.StreamWriter(saveFileDialog1.FileName))
+				{
+					foreach(object oLine in listBox1.Items)
+					{
+						sw.WriteLine(oLine);
+					}
+				}
+			}
 		}
 	}
 }
