@@ -305,7 +305,7 @@ namespace EasyI2C
 		/// </summary>
 		unsafe void ClosePort()
 		{
-			if(Module1.myFtHandle!=null)
+			if(Module1.myFtHandle!=0)
 			{
 				Module1.FT_Close(Module1.myFtHandle);
 				Module1.myFtHandle=0;
