@@ -341,17 +341,17 @@ namespace EasyI2C
 			bContinue=true;
 			thrdReader.Priority=ThreadPriority.Normal;
 			thrdReader.Start();
-			// Spins until the new thread is running, so a StopThread right after sees IsAlive and
+			// Spins until the new thread has started, so a StopThread right after sees IsAlive and
 			// joins it.
-			while(thrdReader.IsAlive==false){}
+			while((thrdReader.ThreadState&ThreadState.Unstarted)!=0){}
 		}
 
 		private void bscan_Click(object sender,EventArgs e)
 		{
-			// Port and reader are shut down before rescanning, and the mode selection is cleared
+			// Reader and port are shut down before rescanning, and the mode selection is cleared
 			// so it starts unselected.
-			ClosePort();
 			StopThread();
+			ClosePort();
 			btnStartStop.Text="START";
 			lbMode.SelectedIndex=-1;
 			FillDeviceList();
@@ -360,12 +360,12 @@ namespace EasyI2C
 		private unsafe void lbMode_SelectedIndexChanged(object sender,System.EventArgs e)
 		{
 			uint ftStatus=0;
+			// Changing mode always stops capture and resets the button to START.
+			StopThread();
 			if(Module1.myFtHandle!=null)
 			{
 				ClosePort();
 			}
-			// Changing mode always stops capture and resets the button to START.
-			StopThread();
 			btnStartStop.Text="START";
 			labelMaxCount.Enabled=false;
 			labelValue.Enabled=false;
