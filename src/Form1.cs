@@ -359,10 +359,9 @@ namespace EasyI2C
 
 		private unsafe void lbMode_SelectedIndexChanged(object sender,System.EventArgs e)
 		{
-			uint ftStatus=0;
 			// Changing mode always stops capture and resets the button to START.
 			StopThread();
-			if(Module1.myFtHandle!=null)
+			if(Module1.myFtHandle!=0)
 			{
 				ClosePort();
 			}
