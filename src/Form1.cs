@@ -318,7 +318,6 @@ namespace EasyI2C
 		/// </summary>
 		unsafe void StopThread()
 		{
-			bool bRet=true;
 			bContinue=false;
 			if(Module1.ev!=null)
 			{
@@ -326,9 +325,7 @@ namespace EasyI2C
 			}
 			if((thrdReader!=null)&&thrdReader.IsAlive)
 			{
-				TimeSpan time=new TimeSpan(0,0,1);
-				bRet=thrdReader.Join(time);
-				if(bRet!=true)
+				if(!thrdReader.Join(new TimeSpan(0,0,1)))
 				{
 					thrdReader.Abort();
 				}
